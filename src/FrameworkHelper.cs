@@ -1,0 +1,209 @@
+using System;
+using System.IO;
+using System.Diagnostics;
+using System.Net;
+using Microsoft.Win32;
+
+namespace Telnolia.AutoUpgrade.Framework
+{
+    public static class FrameworkHelper
+    {
+
+        /// <summary>
+        /// 删除文件
+        /// </summary>
+        /// <param name="str"></param>
+        public static void DelFile(string str)
+        {
+            try
+            {
+                if (File.Exists(str))
+                {
+                    FileAttributes att = File.GetAttributes(str);
+                    if (att == FileAttributes.Directory)
+                    {
+                        Directory.Delete(str, true);
+                    }
+                    else
+                    {
+                        File.Delete(str);
+                    }
+                    File.Delete(str);
+                }
+            }
+            catch (Exception){}
+        }
+
+        /// <summary>
+        /// 获取.Net framework版本
+        /// </summary>
+        /// <param name="version"></param>
+        /// <returns></returns>
+        public static bool GetDotNetVersion(int version)
+        {
+            try
+            {
+                bool isInstalled = false;
+                var Key4 = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "").OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full\");
+                using (var ndpKey = Key4)
+                {
+                    foreach (string versionKeyName in ndpKey.GetSubKeyNames())
+                    {
+                        RegistryKey versionKey = ndpKey.OpenSubKey(versionKeyName);
+                        //获取.NET framework的Release值（值越大，所装的version越新）  
+                        int release = (int)versionKey.GetValue("Release", "");
+                        Console.WriteLine(".NET Framework版本：" + release);
+                        if (release >= version)
+                        {
+                            isInstalled = true;
+                        }
+                    }
+                }
+                return isInstalled;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// 获取.Net framework版本
+        /// </summary>
+        /// <param name="version"></param>
+        /// <returns></returns>
+        public static bool GetDotNetVersion(string version)
+        {
+            string releaseMax = "0";
+            RegistryKey v1 = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "").OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\");
+            using (var ndpKey = v1)
+            {
+                foreach (string versionKeyName in ndpKey.GetSubKeyNames())
+                {
+                    if (versionKeyName.StartsWith("v"))
+                    {
+                        RegistryKey versionKey = ndpKey.OpenSubKey(versionKeyName);
+                        //获取.NET framework的Release值（值越大，所装的version越新） 
+                        string release = (string)versionKey.GetValue("Version", "");
+
+                        Debug.WriteLine(".NET Framework版本：" + release);
+                        Console.WriteLine(".NET Framework版本：" + release);
+
+                        if (String.Compare(release,releaseMax) > 0)
+                        {
+                            releaseMax = release;
+                        }
+                        if (release == "")
+                        {
+                            string[] names = (string[])versionKey.GetSubKeyNames();
+                            foreach (var name in names)
+                            {
+                                RegistryKey versionKey1 = versionKey.OpenSubKey(name);
+                                
+                                release = (string)versionKey1.GetValue("Version", "");
+                                Console.WriteLine(".NET Framework版本：" + release);
+
+                                if (String.Compare(release, releaseMax) > 0)
+                                {
+                                    releaseMax = release;
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+            Console.WriteLine(".NET Framework版本：" + releaseMax + "     " + version);
+            if (String.Compare(releaseMax, version) > 0)
+            {
+                return true;
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// 下载 .Net Framework
+        /// </summary>
+        /// <param name="url"></param>
+        /// <param name="exeName"></param>
+        /// <returns></returns>
+        public static bool DownloadFramework(String url, String exeName)
+        {
+            try
+            {
+                Console.WriteLine(url +"      "+ exeName);
+                HttpWebRequest webRequest = (HttpWebRequest)HttpWebRequest.Create(url);
+                HttpWebResponse webResponse = (webRequest.GetResponse() as HttpWebResponse);
+                Stream httpResponseStream = webResponse.GetResponseStream();
+                Stream fileStream = new FileStream(exeName, FileMode.Create);
+                byte[] bytes = new byte[1024];
+                int contentLength = httpResponseStream.Read(bytes, 0, bytes.Length);
+                while (contentLength > 0)
+                {
+                    fileStream.Write(bytes, 0, contentLength);
+                    contentLength = httpResponseStream.Read(bytes, 0, bytes.Length);
+                }
+                fileStream.Close();
+                httpResponseStream.Close();
+                return true;
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine(e.ToString());
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// 安装 .Net Framework
+        /// </summary>
+        /// <param name="exeName"></param>
+        /// <returns></returns>
+        public static bool InstallFramework(String exeName)
+        {
+            bool success = false;
+            RunCmd(exeName, "/passive /showrmui /promptrestart");
+            DelFile(exeName);
+            if (GetDotNetVersion("4.0"))
+            {
+                success = true;
+            }
+            return success;
+        }
+
+        /// <summary>
+        /// 运行 cmd命令
+        /// </summary>
+        /// <param name="fileName"></param>
+        /// <param name="cmd"></param>
+        /// <returns></returns>
+        public static String RunCmd(String fileName, String cmd)
+        {
+            try
+            {
+                var p = new ProcessStartInfo();
+                p.FileName = fileName;
+                p.Arguments = cmd;
+                p.UseShellExecute = false;
+                p.CreateNoWindow = true;
+                p.RedirectStandardOutput = true;
+                p.RedirectStandardError = true;
+                using (Process process = Process.Start(p))
+                using (StreamReader sroutput = process.StandardOutput)
+                using (StreamReader sterror = process.StandardError)
+                {
+                    string err = sterror.ReadToEnd();
+                    if (err == "" || err == null)
+                    {
+                        err = sroutput.ReadToEnd();
+                    }
+                    return err;
+                }
+            }
+            catch (Exception ex)
+            {
+                return ex.Message;
+            }
+        }
+
+    }
+}
