@@ -44,7 +44,7 @@ namespace Telnolia.AutoUpgrade.Framework
             try
             {
                 bool isInstalled = false;
-                var Key4 = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "").OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full\");
+                var Key4 = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full\");
                 using (var ndpKey = Key4)
                 {
                     foreach (string versionKeyName in ndpKey.GetSubKeyNames())
@@ -75,7 +75,7 @@ namespace Telnolia.AutoUpgrade.Framework
         public static bool GetDotNetVersion(string version)
         {
             string releaseMax = "0";
-            RegistryKey v1 = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "").OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\");
+            RegistryKey v1 = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\");
             using (var ndpKey = v1)
             {
                 foreach (string versionKeyName in ndpKey.GetSubKeyNames())
