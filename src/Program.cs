@@ -1,4 +1,6 @@
 using System;
+using System.Configuration;
+using System.IO;
 using System.Windows.Forms;
 using Telnolia.AutoUpgrade.Framework;
 
@@ -17,7 +19,9 @@ namespace Telnolia.AutoUpgrade.Framework
                 DialogResult dr = MessageBox.Show("当前缺少运行环境，是否进行安装！\r\n\r\n安装完成后将自动启动软件","提示", MessageBoxButtons.YesNo);
                 if (dr == DialogResult.No)
                     return;
-                bool installationResults = FrameworkHelper.GetDotNetVersion("4.0");
+                string exeName = Path.Combine(Path.GetTempPath(), "ndp48-x86-x64-allos-enu.exe");
+                bool installationResults = FrameworkHelper.DownloadFramework(ConfigurationManager.AppSettings["FrameworkUrl"], exeName)
+                    && FrameworkHelper.InstallFramework(exeName);
                 if (installationResults)
                 {
                     System.Diagnostics.Process.Start("Telnolia.AutoUpgrade.Core.Test.exe");

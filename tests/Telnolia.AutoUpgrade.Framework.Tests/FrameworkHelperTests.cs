@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -59,6 +60,33 @@ namespace Telnolia.AutoUpgrade.Framework.Tests
         {
             Lay("v3.5", "Version", "string", "3.5.30729.4926");
             Assert.False(FrameworkHelper.GetDotNetVersion(528040));
+        }
+
+        [Fact]
+        public void LauncherStartsAppWhenV4IsThere()
+        {
+            Lay("v4/full", "Version", "string", "4.8.04084");
+            var start = new ProcessStartInfo("mono", "Telnolia.AutoUpgrade.Framework.exe")
+            {
+                WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            };
+            using (Process launcher = Process.Start(start))
+                Assert.Contains("Telnolia.AutoUpgrade.Core.Test started", launcher.StandardOutput.ReadToEnd());
+        }
+
+        [Fact]
+        public void InstallFrameworkRunsInstallerThenChecksAgain()
+        {
+            Lay("v3.5", "Version", "string", "3.5.30729.4926");
+            string setup = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".exe");
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Telnolia.AutoUpgrade.Core.Test.exe"), setup);
+            Assert.False(FrameworkHelper.InstallFramework(setup));
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ndp48-x86-x64-allos-enu.exe"), setup);
+            Assert.True(FrameworkHelper.InstallFramework(setup));
+            Assert.False(File.Exists(setup));
+            Assert.Contains("4.8.04084", File.ReadAllText(Path.Combine(Root, "LocalMachine/software/microsoft/net framework setup/ndp/v4/full/values.xml")));
         }
     }
 
