@@ -13,6 +13,7 @@ namespace Telnolia.AutoUpgrade.Framework.Tests
     public class RegistryTests
     {
         static readonly string Root = Path.Combine(Path.GetTempPath(), "registry-" + Guid.NewGuid());
+        static readonly string Ndp = Path.Combine(Root, "LocalMachine/software/microsoft/net framework setup/ndp");
 
         static RegistryTests()
         {
@@ -27,7 +28,7 @@ namespace Telnolia.AutoUpgrade.Framework.Tests
 
         static void Lay(string key, string name, string type, string value)
         {
-            string dir = Path.Combine(Root, "LocalMachine/software/microsoft/net framework setup/ndp", key);
+            string dir = Path.Combine(Ndp, key);
             Directory.CreateDirectory(dir);
             File.WriteAllText(Path.Combine(dir, "values.xml"),
                 $"<values><value name=\"{name}\" type=\"{type}\">{value}</value></values>");
@@ -86,7 +87,7 @@ namespace Telnolia.AutoUpgrade.Framework.Tests
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ndp48-x86-x64-allos-enu.exe"), setup);
             Assert.True(FrameworkHelper.InstallFramework(setup));
             Assert.False(File.Exists(setup));
-            Assert.Contains("4.8.04084", File.ReadAllText(Path.Combine(Root, "LocalMachine/software/microsoft/net framework setup/ndp/v4/full/values.xml")));
+            Assert.Contains("4.8.04084", File.ReadAllText(Path.Combine(Ndp, "v4/full/values.xml")));
         }
     }
 
