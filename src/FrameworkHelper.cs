@@ -51,12 +51,13 @@ namespace Telnolia.AutoUpgrade.Framework
                     {
                         RegistryKey versionKey = ndpKey.OpenSubKey(versionKeyName);
                         //获取.NET framework的Release值（值越大，所装的version越新）  
-                        int release = (int)versionKey.GetValue("Release", "");
+                        int release = (int)versionKey.GetValue("Release", 0);
                         Console.WriteLine(".NET Framework版本：" + release);
                         if (release >= version)
                         {
                             isInstalled = true;
                         }
+                        versionKey.Close();
                     }
                 }
                 return isInstalled;
@@ -107,8 +108,10 @@ namespace Telnolia.AutoUpgrade.Framework
                                 {
                                     releaseMax = release;
                                 }
+                                versionKey1.Close();
                             }
                         }
+                        versionKey.Close();
                     }
                 }
             }
@@ -132,18 +135,20 @@ namespace Telnolia.AutoUpgrade.Framework
             {
                 Console.WriteLine(url +"      "+ exeName);
                 HttpWebRequest webRequest = (HttpWebRequest)HttpWebRequest.Create(url);
-                HttpWebResponse webResponse = (webRequest.GetResponse() as HttpWebResponse);
-                Stream httpResponseStream = webResponse.GetResponseStream();
-                Stream fileStream = new FileStream(exeName, FileMode.Create);
-                byte[] bytes = new byte[1024];
-                int contentLength = httpResponseStream.Read(bytes, 0, bytes.Length);
-                while (contentLength > 0)
+                using (HttpWebResponse webResponse = (webRequest.GetResponse() as HttpWebResponse))
+                using (Stream httpResponseStream = webResponse.GetResponseStream())
+                using (Stream fileStream = new FileStream(exeName, FileMode.Create))
                 {
-                    fileStream.Write(bytes, 0, contentLength);
-                    contentLength = httpResponseStream.Read(bytes, 0, bytes.Length);
+                    byte[] bytes = new byte[1024];
+                    int contentLength = httpResponseStream.Read(bytes, 0, bytes.Length);
+                    while (contentLength > 0)
+                    {
+                        fileStream.Write(bytes, 0, contentLength);
+                        contentLength = httpResponseStream.Read(bytes, 0, bytes.Length);
+                    }
+                    fileStream.Close();
+                    httpResponseStream.Close();
                 }
-                fileStream.Close();
-                httpResponseStream.Close();
                 return true;
             }
             catch (Exception e)
@@ -191,10 +196,11 @@ namespace Telnolia.AutoUpgrade.Framework
                 using (StreamReader sroutput = process.StandardOutput)
                 using (StreamReader sterror = process.StandardError)
                 {
+                    var output = sroutput.ReadToEndAsync();
                     string err = sterror.ReadToEnd();
                     if (err == "" || err == null)
                     {
-                        err = sroutput.ReadToEnd();
+                        err = output.Result;
                     }
                     return err;
                 }

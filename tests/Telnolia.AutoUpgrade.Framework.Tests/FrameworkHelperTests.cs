@@ -52,6 +52,7 @@ namespace Telnolia.AutoUpgrade.Framework.Tests
         public void ReleaseIsComparedWithGivenOne()
         {
             Lay("v4/full/1033", "Release", "int", "528040");
+            Lay("v4/full/2052", "Version", "string", "4.8.04084");
             Assert.True(FrameworkHelper.GetDotNetVersion(528040));
             Assert.False(FrameworkHelper.GetDotNetVersion(533320));
         }
