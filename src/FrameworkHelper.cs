@@ -44,8 +44,7 @@ namespace Telnolia.AutoUpgrade.Framework
             try
             {
                 bool isInstalled = false;
-                var Key4 = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full\");
-                using (var ndpKey = Key4)
+                using (var ndpKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full\"))
                 {
                     foreach (string versionKeyName in ndpKey.GetSubKeyNames())
                     {
@@ -76,8 +75,7 @@ namespace Telnolia.AutoUpgrade.Framework
         public static bool GetDotNetVersion(string version)
         {
             string releaseMax = "0";
-            RegistryKey v1 = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\");
-            using (var ndpKey = v1)
+            using (var ndpKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\"))
             {
                 foreach (string versionKeyName in ndpKey.GetSubKeyNames())
                 {
@@ -96,7 +94,7 @@ namespace Telnolia.AutoUpgrade.Framework
                         }
                         if (release == "")
                         {
-                            string[] names = (string[])versionKey.GetSubKeyNames();
+                            string[] names = versionKey.GetSubKeyNames();
                             foreach (var name in names)
                             {
                                 RegistryKey versionKey1 = versionKey.OpenSubKey(name);

@@ -2,7 +2,6 @@ using System;
 using System.Configuration;
 using System.IO;
 using System.Windows.Forms;
-using Telnolia.AutoUpgrade.Framework;
 
 namespace Telnolia.AutoUpgrade.Framework
 {
