@@ -12,23 +12,23 @@ namespace Telnolia.AutoUpgrade.Framework
         /// <summary>
         /// 删除文件
         /// </summary>
-        /// <param name="str"></param>
-        public static void DelFile(string str)
+        /// <param name="path"></param>
+        public static void DelFile(string path)
         {
             try
             {
-                if (File.Exists(str))
+                if (File.Exists(path))
                 {
-                    FileAttributes att = File.GetAttributes(str);
+                    FileAttributes att = File.GetAttributes(path);
                     if (att == FileAttributes.Directory)
                     {
-                        Directory.Delete(str, true);
+                        Directory.Delete(path, true);
                     }
                     else
                     {
-                        File.Delete(str);
+                        File.Delete(path);
                     }
-                    File.Delete(str);
+                    File.Delete(path);
                 }
             }
             catch (Exception){}
@@ -97,16 +97,16 @@ namespace Telnolia.AutoUpgrade.Framework
                             string[] names = versionKey.GetSubKeyNames();
                             foreach (var name in names)
                             {
-                                RegistryKey versionKey1 = versionKey.OpenSubKey(name);
+                                RegistryKey versionSubKey = versionKey.OpenSubKey(name);
                                 
-                                release = (string)versionKey1.GetValue("Version", "");
+                                release = (string)versionSubKey.GetValue("Version", "");
                                 Console.WriteLine(".NET Framework版本：" + release);
 
                                 if (String.Compare(release, releaseMax) > 0)
                                 {
                                     releaseMax = release;
                                 }
-                                versionKey1.Close();
+                                versionSubKey.Close();
                             }
                         }
                         versionKey.Close();
@@ -138,11 +138,11 @@ namespace Telnolia.AutoUpgrade.Framework
                 using (Stream fileStream = new FileStream(exeName, FileMode.Create))
                 {
                     byte[] bytes = new byte[1024];
-                    int contentLength = httpResponseStream.Read(bytes, 0, bytes.Length);
-                    while (contentLength > 0)
+                    int bytesRead = httpResponseStream.Read(bytes, 0, bytes.Length);
+                    while (bytesRead > 0)
                     {
-                        fileStream.Write(bytes, 0, contentLength);
-                        contentLength = httpResponseStream.Read(bytes, 0, bytes.Length);
+                        fileStream.Write(bytes, 0, bytesRead);
+                        bytesRead = httpResponseStream.Read(bytes, 0, bytes.Length);
                     }
                     fileStream.Close();
                     httpResponseStream.Close();
@@ -177,20 +177,20 @@ namespace Telnolia.AutoUpgrade.Framework
         /// 运行 cmd命令
         /// </summary>
         /// <param name="fileName"></param>
-        /// <param name="cmd"></param>
+        /// <param name="arguments"></param>
         /// <returns></returns>
-        public static String RunCmd(String fileName, String cmd)
+        public static String RunCmd(String fileName, String arguments)
         {
             try
             {
-                var p = new ProcessStartInfo();
-                p.FileName = fileName;
-                p.Arguments = cmd;
-                p.UseShellExecute = false;
-                p.CreateNoWindow = true;
-                p.RedirectStandardOutput = true;
-                p.RedirectStandardError = true;
-                using (Process process = Process.Start(p))
+                var startInfo = new ProcessStartInfo();
+                startInfo.FileName = fileName;
+                startInfo.Arguments = arguments;
+                startInfo.UseShellExecute = false;
+                startInfo.CreateNoWindow = true;
+                startInfo.RedirectStandardOutput = true;
+                startInfo.RedirectStandardError = true;
+                using (Process process = Process.Start(startInfo))
                 using (StreamReader sroutput = process.StandardOutput)
                 using (StreamReader sterror = process.StandardError)
                 {
